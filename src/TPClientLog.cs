@@ -158,7 +158,7 @@ namespace Typhoon.Client.Base
             }
             catch (System.Exception)
             {
-                s_logContent = format + args;
+                s_logContent = format;
             }
 
             //消息类型，日志消息

@@ -1,0 +1,111 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text.RegularExpressions;
+using Typhoon.Client.Base;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TPClientLog.Tests
+{
+    public class LogTests
+    {
+        static string NewDir()
+        {
+            return Directory.CreateTempSubdirectory("tplog").FullName;
+        }
+
+        [Fact]
+        public void WriteEchoesListedSubsystemsAndErrorsToTheConsole()
+        {
+            var seen = new List<(string, LogType)>();
+            Application.LogCallback handler = (condition, stackTrace, type) => seen.Add((condition, type));
+            Application.logMessageReceived += handler;
+            Log.Init(NewDir(), "", "Net+UI", 1, 2, LogLevel.INFO, LogOutdevice.eConsole);
+            Log.Write(LogLevel.INFO, "Net", "net {0}", 1);
+            Log.Write(LogLevel.WARN, "UI", "ui");
+            Log.Write(LogLevel.INFO, "Other", "other");
+            Log.Write(LogLevel.ERROR, "Other", "boom");
+            Log.Write(LogLevel.DEBUG, "Net", "dropped");
+            Log.Write(LogLevel.INFO, "Net", "bad {x}", 1);
+            Application.logMessageReceived -= handler;
+
+            Assert.Contains(seen, s => s.Item1.StartsWith("[INFO] ") && s.Item1.EndsWith(", net 1") && s.Item2 == LogType.Log);
+            Assert.Contains(seen, s => s.Item1.StartsWith("[WARN] ") && s.Item1.EndsWith(", ui") && s.Item2 == LogType.Warning);
+            Assert.Contains(seen, s => s.Item1.StartsWith("[ERROR] ") && s.Item1.EndsWith(", boom") && s.Item2 == LogType.Error);
+            Assert.Contains(seen, s => s.Item1.EndsWith(", bad {x}"));
+            Assert.DoesNotContain(seen, s => s.Item1.Contains("other") || s.Item1.Contains("dropped"));
+            Assert.Equal(4, seen.Count);
+        }
+
+        [Fact]
+        public void OutputLogAppendsListedSubsystemsToDailyFiles()
+        {
+            string dir = NewDir();
+            Log.Init(dir, "", "Net+UI", 1, 2, LogLevel.DEBUG, LogOutdevice.eLocal);
+            Log.OutputLog();
+            Directory.Delete(dir, true);
+            Log.Write(LogLevel.INFO, "Net", "n1");
+            Log.Write(LogLevel.WARN, "UI", "u1");
+            Log.Write(LogLevel.INFO, "Other", "o1");
+            Log.OutputLog();
+            Log.Write(LogLevel.DEBUG, "Net", "n2");
+            Log.OutputLog();
+
+            string day = dir + "/PkmonLog/" + DateTime.Now.ToString("yyyy-MM-dd");
+            string[] net = File.ReadAllLines(day + "/Net.log");
+            Assert.Equal(2, net.Length);
+            Assert.Matches(@"^\[INFO\] \d{4}-\d\d-\d\d \d\d:\d\d:\d\d\(.+\) Device:" + Regex.Escape(SystemInfo.deviceName) + ", n1$", net[0]);
+            Assert.Matches(@"^\[DEBUG\] .*, n2$", net[1]);
+            Assert.Matches(@"^\[WARN\] .*, u1$", Assert.Single(File.ReadAllLines(day + "/UI.log")));
+            Assert.False(File.Exists(day + "/Other.log"));
+        }
+
+        [Fact]
+        public void AutoSendModeCachesEngineLogsUnlessFiltered()
+        {
+            string cache = Application.persistentDataPath + "/sendLogCache";
+            File.Delete(cache);
+            Log.Init(NewDir(), "http://localhost:1/log/", "Net", 1, 2);
+            Log.uSendLogDueTime = 600000;
+            Log.AddFilterKeyword("Secret");
+            Log.bAutoSendLog = true;
+            Debug.Log("engine kept");
+            Debug.Log("engine Secret");
+            Debug.Log("engine secret");
+            Log.bAutoSendLog = false;
+
+            string text = File.ReadAllText(cache);
+            Assert.Contains("engine kept\n", text);
+            Assert.Contains("engine secret\n", text);
+            Assert.DoesNotContain("Secret", text);
+            Assert.True(Log.IsContainFilterKeyword("a Secret b"));
+            File.Delete(cache);
+        }
+
+        [Fact]
+        public void CacheFileIsReadWholeAndDeletedAndStopsGrowingAtItsLimit()
+        {
+            string path = NewDir() + "/cache";
+            Log.WriteLogMsg(path, "a");
+            Log.WriteLogMsg(path, "b");
+            Log.ReadLogMsg(path);
+            Assert.Equal("\na\nb", Log.sendStrInfo);
+            Assert.False(File.Exists(path));
+
+            File.WriteAllBytes(path, new byte[Log.logFileMaxSize]);
+            Log.WriteLogMsg(path, "c");
+            Assert.Equal(Log.logFileMaxSize, new FileInfo(path).Length);
+        }
+
+        [Fact]
+        public void CompressRoundTripsAndMD5IsLowerCaseHex()
+        {
+            string text = "日志 log \"ü\"\n";
+            Assert.Equal(text, Log.DeCompress(Log.Compress(text)));
+            Assert.Equal("900150983cd24fb0d6963f7d28e17f72", Log.GetMD5("abc"));
+        }
+    }
+}
