@@ -89,6 +89,15 @@ namespace Typhoon.Client.Base
             set
             {
                 m_bAutoSendLog = value;
+                if (m_timer != null)
+                {
+                    m_timer.Dispose();
+                    m_timer = null;
+                }
+                if (value)
+                {
+                    m_timer = new System.Threading.Timer(delegate { SendLogs(); }, null, m_nSendLogPeriod, m_nSendLogPeriod);
+                }
             }
         }
         //该值单位是毫秒
@@ -374,6 +383,22 @@ namespace Typhoon.Client.Base
 
         public static void SendLogs()
         {
+            // Engine logs raised while sending are not captured.
+            m_bSendingWeb = true;
+            string info = "";
+            if (m_bAutoSendLog)
+            {
+                sendStrInfo = "";
+                ReadLogMsg(Application.persistentDataPath + "/sendLogCache");
+                info = sendStrInfo;
+            }
+            else
+            {
+                info = string.Join("\n", m_webLogs.ToArray());
+                m_webLogs.Clear();
+            }
+            SendLogMsg(SystemInfo.deviceUniqueIdentifier, info);
+            m_bSendingWeb = false;
         }
 
         public static void SendWebMsg(string fileName, string msg)

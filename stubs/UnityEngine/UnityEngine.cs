@@ -7,6 +7,7 @@ using System.IO;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading.Tasks;
 
 namespace UnityEngine
 {
@@ -110,10 +111,12 @@ namespace UnityEngine
     {
         private static HttpClient s_client = new HttpClient();
 
-        // Starts a POST of the form's fields, application/x-www-form-urlencoded, and does not wait for it.
+        // Starts a POST of the form's fields, application/x-www-form-urlencoded, and does not wait for
+        // it; as in the engine, a failure is not thrown to the caller.
         public WWW(string url, WWWForm form)
         {
-            s_client.PostAsync(url, new FormUrlEncodedContent(form.fields));
+            FormUrlEncodedContent content = new FormUrlEncodedContent(form.fields);
+            Task.Run(() => s_client.PostAsync(url, content));
         }
     }
 }

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using Typhoon.Client.Base;
 using UnityEngine;
@@ -15,6 +17,26 @@ namespace TPClientLog.Tests
         static string NewDir()
         {
             return Directory.CreateTempSubdirectory("tplog").FullName;
+        }
+
+        // A log server stand-in on a free loopback port.
+        static HttpListener Listen(out string url)
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/log/";
+            probe.Stop();
+            HttpListener listener = new HttpListener();
+            listener.Prefixes.Add(url);
+            listener.Start();
+            return listener;
+        }
+
+        // The next upload, or null when none arrives within the time.
+        static Dictionary<string, string> Receive(HttpListener listener, int milliseconds = 5000)
+        {
+            var context = listener.GetContextAsync();
+            return context.Wait(milliseconds) ? LogServer.Receive(context.Result) : null;
         }
 
         [Fact]
@@ -98,6 +120,64 @@ namespace TPClientLog.Tests
             File.WriteAllBytes(path, new byte[Log.logFileMaxSize]);
             Log.WriteLogMsg(path, "c");
             Assert.Equal(Log.logFileMaxSize, new FileInfo(path).Length);
+        }
+
+        [Fact]
+        public void SendWebMsgUploadsTheMessageAndKeepsItAtInfo()
+        {
+            using HttpListener listener = Listen(out string url);
+            var seen = new List<string>();
+            Application.LogCallback handler = (condition, stackTrace, type) => seen.Add(condition);
+            Application.logMessageReceived += handler;
+            Log.Init(NewDir(), url, "Default", 7, 9);
+            Log.SendWebMsg("hello ü");
+            var upload = Receive(listener);
+            Log.infoStutas = 0;
+            Log.SendWebMsg("mac1", "plain");
+            var plain = Receive(listener);
+            Log.infoStutas = 1;
+            Application.logMessageReceived -= handler;
+
+            string id = SystemInfo.deviceUniqueIdentifier;
+            Assert.Equal(new[] { id, id, "7", "9", "8", "1", "hello ü" },
+                new[] { upload["access_token"], upload["mac"], upload["client_version"], upload["source_client"], upload["game_id"], upload["status"], upload["info"] });
+            Assert.Equal(new[] { "mac1", "mac1", "0", "plain" }, new[] { plain["access_token"], plain["mac"], plain["status"], plain["info"] });
+            Assert.Contains(seen, s => s.StartsWith("[INFO] ") && s.EndsWith(", hello ü"));
+        }
+
+        [Fact]
+        public void SendLogsUploadsGatheredEngineLogsOnce()
+        {
+            using HttpListener listener = Listen(out string url);
+            Log.Init(NewDir(), url, "Net", 1, 2);
+            Debug.Log("engine one");
+            Debug.Log("engine two");
+            Log.SendLogs();
+            string info = Receive(listener)["info"];
+            Log.SendLogs();
+
+            Assert.Contains("engine one\n", info);
+            Assert.Contains("engine two\n", info);
+            Assert.Null(Receive(listener, 1000));
+        }
+
+        [Fact]
+        public void AutoSendUploadsTheCacheOnItsTimerUntilTurnedOff()
+        {
+            using HttpListener listener = Listen(out string url);
+            string cache = Application.persistentDataPath + "/sendLogCache";
+            File.Delete(cache);
+            Log.Init(NewDir(), url, "Net", 1, 2);
+            Log.uSendLogDueTime = 200;
+            Log.bAutoSendLog = true;
+            Debug.Log("auto one");
+            var upload = Receive(listener);
+            Log.bAutoSendLog = false;
+            Debug.Log("auto two");
+
+            Assert.Contains("auto one\n", upload["info"]);
+            Assert.False(File.Exists(cache));
+            Assert.Null(Receive(listener, 1000));
         }
 
         [Fact]
