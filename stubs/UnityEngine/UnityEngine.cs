@@ -67,11 +67,13 @@ namespace UnityEngine
 
     public static class Time
     {
+        private static readonly DateTime s_start = Process.GetCurrentProcess().StartTime;
+
         public static float time
         {
             get
             {
-                return (float)(DateTime.Now - Process.GetCurrentProcess().StartTime).TotalSeconds;
+                return (float)(DateTime.Now - s_start).TotalSeconds;
             }
         }
     }
