@@ -128,8 +128,9 @@ namespace Typhoon.Client.Base
             m_outputLevel = outputLevel;
             client_version = client_version_;
             source_client = source_client_;
-            // Each call to Init adds the handler again, so calling it twice makes every engine log
-            // arrive twice.
+            // The handler is taken off before it is added, so calling Init again does not make every
+            // engine log arrive twice.
+            UnityEngine.Application.logMessageReceived -= LogCallback;
             UnityEngine.Application.logMessageReceived += LogCallback;
         }
 
@@ -176,7 +177,12 @@ namespace Typhoon.Client.Base
             {
                 m_logs.Add(logSystem, new List<LogData>());
             }
-            // Messages are kept in memory per subsystem until DoLocalLog writes and clears them.
+            // Messages are kept in memory per subsystem until DoLocalLog writes and clears them; past
+            // MAX_LOGS the oldest is dropped.
+            if (m_logs[logSystem].Count >= MAX_LOGS)
+            {
+                m_logs[logSystem].RemoveAt(0);
+            }
             m_logs[logSystem].Add(data);
             DoConsoleLog(data);
         }
@@ -290,7 +296,7 @@ namespace Typhoon.Client.Base
                 return;
 
             // In auto-send mode messages go to a cache file on disk, otherwise they are held in
-            // memory.
+            // memory, the newest MAX_LOGS of them.
             if (m_bAutoSendLog)
             {
                 //过滤发送内容
@@ -304,6 +310,10 @@ namespace Typhoon.Client.Base
             }
             else
             {
+                if (m_webLogs.Count >= MAX_LOGS)
+                {
+                    m_webLogs.RemoveAt(0);
+                }
                 m_webLogs.Add(condition + "\n" + stackTrace);
             }
         }
@@ -358,11 +368,11 @@ namespace Typhoon.Client.Base
             }
             string logInfo = "";
 
-            // infoStutas 0 sends the text as is; any other value sends it gzip-compressed and
-            // Base64-encoded.
+            // infoStutas 0 sends the text itself, escaped for the JSON; any other value sends it
+            // gzip-compressed and Base64-encoded.
             if (infoStutas == 0)
             {
-                logInfo = info;
+                logInfo = info.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n").Replace("\r", "\\r").Replace("\t", "\\t");
             }
             else
             {

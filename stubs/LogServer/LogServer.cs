@@ -7,7 +7,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Net;
 using System.Text;
-using System.Text.RegularExpressions;
+using System.Text.Json;
 using System.Web;
 
 public static class LogServer
@@ -40,10 +40,9 @@ public static class LogServer
         Dictionary<string, string> upload = new Dictionary<string, string>();
         upload["access_token"] = form["access_token"];
         string json = Encoding.UTF8.GetString(Convert.FromBase64String(form["data"]));
-        // The client formats the JSON without escaping, so a value runs up to the next field or the end.
-        foreach (Match match in Regex.Matches(json, "\"(\\w+)\":\"(.*?)\"(?=,\\s*\"\\w+\":\"|}$)", RegexOptions.Singleline))
+        foreach (JsonProperty field in JsonDocument.Parse(json).RootElement.EnumerateObject())
         {
-            upload[match.Groups[1].Value] = match.Groups[2].Value;
+            upload[field.Name] = field.Value.GetString();
         }
         if (upload["status"] != "0")
         {

@@ -83,6 +83,16 @@ namespace TPClientLog.Tests
             Assert.Matches(@"^\[DEBUG\] .*, n2$", net[1]);
             Assert.Matches(@"^\[WARN\] .*, u1$", Assert.Single(File.ReadAllLines(day + "/UI.log")));
             Assert.False(File.Exists(day + "/Other.log"));
+
+            // Past MAX_LOGS (20480) kept messages, the oldest is dropped.
+            for (int i = 0; i <= 20480; i++)
+            {
+                Log.Write(LogLevel.INFO, "UI", "m{0}", i);
+            }
+            Log.OutputLog();
+            string[] ui = File.ReadAllLines(day + "/UI.log");
+            Assert.Equal(1 + 20480, ui.Length);
+            Assert.EndsWith(", m1", ui[1]);
         }
 
         [Fact]
@@ -90,6 +100,7 @@ namespace TPClientLog.Tests
         {
             string cache = Application.persistentDataPath + "/sendLogCache";
             File.Delete(cache);
+            Log.Init(NewDir(), "http://localhost:1/log/", "Net", 1, 2);
             Log.Init(NewDir(), "http://localhost:1/log/", "Net", 1, 2);
             Log.uSendLogDueTime = 600000;
             Log.AddFilterKeyword("Secret");
@@ -100,7 +111,7 @@ namespace TPClientLog.Tests
             Log.bAutoSendLog = false;
 
             string text = File.ReadAllText(cache);
-            Assert.Contains("engine kept\n", text);
+            Assert.Single(Regex.Matches(text, "engine kept\n"));
             Assert.Contains("engine secret\n", text);
             Assert.DoesNotContain("Secret", text);
             Assert.True(Log.IsContainFilterKeyword("a Secret b"));
