@@ -155,7 +155,6 @@ namespace Typhoon.Client.Base
             if (m_outputLevel > level)
                 return;
 
-            DateTime time = DateTime.Now;
             // The timestamp pairs wall-clock time with Time.time, the seconds since the game
             // started, for example "2024-05-01 10:00:00(12.5)".
             string s_time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "(" + Time.time + ")";
@@ -495,7 +494,7 @@ namespace Typhoon.Client.Base
         /// <returns>解压后的字符串</returns> 
         public static string DeCompress(string compressedString)
         {
-            byte[] compressedBytes = Convert.FromBase64String(compressedString.ToString());
+            byte[] compressedBytes = Convert.FromBase64String(compressedString);
             MemoryStream ms = new MemoryStream(compressedBytes);
             GZipInputStream zip_stream = new GZipInputStream(ms);
             MemoryStream output = new MemoryStream();
