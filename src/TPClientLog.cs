@@ -325,9 +325,9 @@ namespace Typhoon.Client.Base
             // 307200 bytes) by up to one message, after which nothing more is added.
             if (fs.Length < logFileMaxSize)
             {
-                StreamWriter sw1 = new StreamWriter(fs, Encoding.Default);
-                sw1.WriteLine(info);
-                sw1.Close();
+                StreamWriter sw = new StreamWriter(fs, Encoding.Default);
+                sw.WriteLine(info);
+                sw.Close();
             }
             fs.Close();
         }
@@ -381,8 +381,8 @@ namespace Typhoon.Client.Base
             // so compressed info ends up encoded twice.
             string jsonData = "{" + string.Format("\"mac\":\"{0}\",\"client_version\":\"{1}\", \"source_client\":\"{2}\",\"game_id\":\"{3}\",\"status\":\"{4}\",\"info\":\"{5}\"", mac, client_version, source_client, game_id, infoStutas, logInfo) + "}";
             WWWForm form = new WWWForm();
-            byte[] bytes1 = Encoding.UTF8.GetBytes(jsonData);
-            jsonData = Convert.ToBase64String(bytes1);
+            byte[] jsonBytes = Encoding.UTF8.GetBytes(jsonData);
+            jsonData = Convert.ToBase64String(jsonBytes);
             form.AddField("data", jsonData);
             form.AddField("access_token", mac);
             // The request is started and never awaited, so the result of the upload is not checked
