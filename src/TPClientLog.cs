@@ -410,9 +410,9 @@ namespace Typhoon.Client.Base
             m_bSendingWeb = false;
         }
 
-        public static void SendWebMsg(string fileName, string msg)
+        public static void SendWebMsg(string mac, string msg)
         {
-            SendLogMsg(fileName, msg);
+            SendLogMsg(mac, msg);
             // The same message is also recorded locally at INFO under the default subsystem.
             Write(LogLevel.INFO, msg);
         }
